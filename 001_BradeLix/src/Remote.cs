@@ -5,7 +5,8 @@ public sealed class PendingReport{public string Id{get;set;}="";public string No
 public sealed class RemoteException(string message,bool revoked=false):Exception(message){public bool Revoked{get;}=revoked;}
 public static class Remote
 {
-public const string Gateway="https://receivers.example",Origin="https://control.example";
+// ZALVILIA_GATEWAY points the receiver at another panel (the stand-in on 127.0.0.1 in tests and tries).
+public static readonly string Gateway=Environment.GetEnvironmentVariable("ZALVILIA_GATEWAY")??"https://receivers.example",Origin="https://control.example";
 static string Folder=>Path.GetDirectoryName(CinemaProfile.ProfilePath)!;static string CredentialsPath=>Path.Combine(Folder,"vinculacion.bin");static string ReportsPath=>Path.Combine(Folder,"reportes-pendientes.json");
 /// <summary>
 /// Any missing, unreadable or undecryptable file yields null, which callers treat as not linked.

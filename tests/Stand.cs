@@ -1,0 +1,63 @@
+// Test helpers: a private data folder and the panel stand-in on 127.0.0.1, set up before any test runs.
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using BradeLix;
+using Zalvilia;
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Stand
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "zalvilia-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Data = Path.Combine(Root, "panel"), Reception = Path.Combine(Root, "recepcion");
+    public static readonly int Port = 20000 + new Random().Next(20000);
+    static Process? panel;
+    static string code = "";
+
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "datos"));
+        Environment.SetEnvironmentVariable("ZALVILIA_GATEWAY", $"http://127.0.0.1:{Port}");
+        Panel(restart: false);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { Stop(); try { Directory.Delete(Root, true); } catch { } };
+    }
+
+    /// <summary>Starts (or starts again) the panel stand-in and waits for its activation code.</summary>
+    public static string Panel(bool restart = true)
+    {
+        if (restart) Stop();
+        var script = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/panel.py");
+        panel = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --data \"{Data}\" --port {Port} --sample 2 --sample-mb 9") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        string? line;
+        while ((line = panel.StandardOutput.ReadLine()) != null && !line.Contains("CG-")) { }
+        code = line![(line.IndexOf("CG-"))..].Trim();
+        return code;
+    }
+    public static void Stop() { try { panel?.Kill(); panel?.WaitForExit(); } catch { } }
+    public static string Code => code;
+    public static JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "estado.json"))).RootElement;
+    public static IEnumerable<JsonElement> Reports(string id) => State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("id").GetString() == id);
+
+    /// <summary>A saved profile and a linked cinema, as first-run setup and linking leave them.</summary>
+    public static NodeCredentials Linked(out CinemaProfile profile)
+    {
+        profile = CinemaProfile.Load() ?? new CinemaProfile { CinemaName = "Cine Prueba", DefaultFolder = Reception };
+        profile.DestinationVolumeId = ReceptionDisk.Identity(Reception); profile.Save();
+        return Remote.Load() ?? Wait(Remote.ActivateCode(Panel(), profile));
+    }
+
+    public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
+    public static void Set(object target, string name, object? value) => target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(target, value);
+    /// <summary>Runs a private async method of the form.</summary>
+    public static void Run(object target, string method, params object[] arguments) => Wait((Task)target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, arguments)!);
+    /// <summary>Waits for a task while pumping the window's messages, which its continuations may need.</summary>
+    public static T Wait<T>(Task<T> task) { Wait((Task)task); return task.Result; }
+    public static void Wait(Task task)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!task.IsCompleted && clock.Elapsed < TimeSpan.FromMinutes(2)) { Application.DoEvents(); Thread.Sleep(5); }
+        task.GetAwaiter().GetResult();
+    }
+}
