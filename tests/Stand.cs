@@ -25,11 +25,11 @@ static class Stand
     }
 
     /// <summary>Starts (or starts again) the panel stand-in and waits for its activation code.</summary>
-    public static string Panel(bool restart = true)
+    public static string Panel(bool restart = true, int rate = 0)
     {
         if (restart) Stop();
         var script = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/panel.py");
-        panel = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --data \"{Data}\" --port {Port} --sample 2 --sample-mb 9") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        panel = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --data \"{Data}\" --port {Port} --sample 2 --sample-mb 9 --rate {rate}") { RedirectStandardOutput = true, UseShellExecute = false })!;
         string? line;
         while ((line = panel.StandardOutput.ReadLine()) != null && !line.Contains("CG-")) { }
         code = line![(line.IndexOf("CG-"))..].Trim();
@@ -40,13 +40,22 @@ static class Stand
     public static JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "estado.json"))).RootElement;
     public static IEnumerable<JsonElement> Reports(string id) => State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("id").GetString() == id);
 
-    /// <summary>A saved profile and a linked cinema, as first-run setup and linking leave them.</summary>
-    public static NodeCredentials Linked(out CinemaProfile profile)
+    /// <summary>A cinema set up and linked as a new node of the panel, receiving into its own folder.</summary>
+    public static NodeCredentials Linked(string name, out CinemaProfile profile, int rate = 0)
     {
-        profile = CinemaProfile.Load() ?? new CinemaProfile { CinemaName = "Cine Prueba", DefaultFolder = Reception };
-        profile.DestinationVolumeId = ReceptionDisk.Identity(Reception); profile.Save();
-        return Remote.Load() ?? Wait(Remote.ActivateCode(Panel(), profile));
+        profile = new CinemaProfile { CinemaName = name, DefaultFolder = Path.Combine(Root, name) };
+        Directory.CreateDirectory(profile.DefaultFolder);
+        profile.DestinationVolumeId = ReceptionDisk.Identity(profile.DefaultFolder); profile.Save();
+        return Wait(Remote.ActivateCode(Panel(rate: rate), profile));
     }
+    /// <summary>A copy of the first sample delivery under another id.</summary>
+    public static string Copy(string id)
+    {
+        var from = Path.Combine(Data, "entregas", "muestra-1");
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { var to = Path.Combine(Data, "entregas", id, file.Substring(from.Length + 1)); Directory.CreateDirectory(Path.GetDirectoryName(to)!); File.Copy(file, to, true); }
+        return id;
+    }
+    public static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
 
     public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
     public static void Set(object target, string name, object? value) => target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(target, value);

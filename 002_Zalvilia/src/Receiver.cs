@@ -55,20 +55,21 @@ public static class Receiver{
   var checkpoint=File.Exists(checkpointPath)?JsonSerializer.Deserialize<Checkpoint>(File.ReadAllText(checkpointPath),Json)??new():new(){Signature=signature};
   if(checkpoint.Signature!=signature)throw new InvalidDataException("La entrega cambió desde que se guardó su progreso. Elegí otra carpeta de recepción.");
   string Local(DeliveryFile f)=>Path.Combine(destination,f.Filename.Replace('\\','/').Replace('/',Path.DirectorySeparatorChar));
-  var missing=new List<(DeliveryFile File,int Block)>();
+  long Length(DeliveryFile f,int block)=>Math.Min(BlockSize,f.Filesize-(long)block*BlockSize);
+  HashSet<int> Done(DeliveryFile f)=>checkpoint.Blocks.TryGetValue(f.Filename,out var set)?set:[];
+  var pending=new List<DeliveryFile>();long remaining=0,session=0;
   foreach(var f in d.Files){
-   var done=checkpoint.Blocks.TryGetValue(f.Filename,out var set)?set:[];var part=Local(f)+".part";
+   var part=Local(f)+".part";
    // A file whose blocks are all confirmed and that is no longer partial was verified and moved in place.
-   if(done.Count==Blocks(f)&&File.Exists(Local(f))&&!File.Exists(part))continue;
-   if(done.Count>0&&!File.Exists(part))throw new IOException("Archivo parcial ausente. Elegí otra carpeta o pedí que se habilite nuevamente la entrega.");
-   missing.AddRange(Enumerable.Range(0,Blocks(f)).Where(b=>!done.Contains(b)).Select(b=>(f,b)));
+   if(Done(f).Count==Blocks(f)&&File.Exists(Local(f))&&!File.Exists(part))continue;
+   if(Done(f).Count>0&&!File.Exists(part))throw new IOException("Archivo parcial ausente. Elegí otra carpeta o pedí que se habilite nuevamente la entrega.");
+   pending.Add(f);remaining+=f.Filesize-Done(f).Sum(b=>Length(f,b));
   }
-  long Length((DeliveryFile File,int Block) x)=>Math.Min(BlockSize,x.File.Filesize-(long)x.Block*BlockSize);
-  long total=d.Files.Sum(f=>f.Filesize),remaining=missing.Sum(Length),session=0;
-  char separator=Path.DirectorySeparatorChar;
+  long total=d.Files.Sum(f=>f.Filesize);char separator=Path.DirectorySeparatorChar;
   var drive=DriveInfo.GetDrives().Where(x=>(full.TrimEnd(separator)+separator).StartsWith(x.Name.TrimEnd(separator)+separator,StringComparison.OrdinalIgnoreCase)).OrderBy(x=>x.Name.Length).LastOrDefault();
   if(drive!=null&&drive.AvailableFreeSpace<remaining)throw new IOException($"Espacio libre insuficiente: faltan {remaining/1e9:N2} GB y hay {drive.AvailableFreeSpace/1e9:N2} GB libres.");
-  foreach(var f in d.Files.Where(f=>!File.Exists(Local(f)+".part")&&!(checkpoint.Blocks.TryGetValue(f.Filename,out var s)&&s.Count==Blocks(f)))){Directory.CreateDirectory(Path.GetDirectoryName(Local(f))!);using var created=new FileStream(Local(f)+".part",FileMode.Create);created.SetLength(f.Filesize);}
+  foreach(var f in pending.Where(f=>!File.Exists(Local(f)+".part"))){Directory.CreateDirectory(Path.GetDirectoryName(Local(f))!);using var created=new FileStream(Local(f)+".part",FileMode.Create);created.SetLength(f.Filesize);}
+  var missing=pending.SelectMany(f=>Enumerable.Range(0,Blocks(f)).Where(b=>!Done(f).Contains(b)).Select(b=>(File:f,Block:b))).ToList();
   var clock=System.Diagnostics.Stopwatch.StartNew();var gate=new object();var lastReport=TimeSpan.Zero;
   void Report(string message,bool force=false){
    lock(gate){if(!force&&clock.Elapsed-lastReport<TimeSpan.FromMilliseconds(400))return;lastReport=clock.Elapsed;}
@@ -84,7 +85,7 @@ public static class Receiver{
    try{
     while(queue.TryDequeue(out var item)){
      stop.Token.ThrowIfCancellationRequested();
-     long offset=(long)item.Block*BlockSize;int length=(int)Length(item);
+     long offset=(long)item.Block*BlockSize;int length=(int)Length(item.File,item.Block);
      using(var request=new HttpRequestMessage(HttpMethod.Get,item.File.Downloadurl)){
       request.Headers.Range=new RangeHeaderValue(offset,offset+length-1);
       using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,stop.Token);response.EnsureSuccessStatusCode();
