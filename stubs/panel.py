@@ -141,6 +141,11 @@ class Handler(BaseHTTPRequestHandler):
                 except OSError: return
                 if panel.rate: time.sleep(len(chunk) / panel.rate)
 
+def watch(parent):
+    """The panel ends with the program that started it."""
+    while os.getppid() == parent: time.sleep(1)
+    os._exit(0)
+
 def sample(data, name, title, megabytes):
     """Writes a small DCP: two track files, a CPL, a PKL with their SHA-1 hashes, and an AssetMap."""
     folder = os.path.join(data, "entregas", name)
@@ -165,6 +170,7 @@ if __name__ == "__main__":
     args = parser.parse_args()
     for n in range(1, args.sample + 1): sample(args.data, f"muestra-{n}", f"MUESTRA {n}", args.sample_mb)
     panel = Panel(args.data, args.version, args.rate)
+    threading.Thread(target=watch, args=(os.getppid(),), daemon=True).start()
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     log(f"Panel en http://127.0.0.1:{server.server_port}"); log("Código de activación:", panel.new_code())
     server.serve_forever()

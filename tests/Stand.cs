@@ -21,7 +21,7 @@ static class Stand
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "datos"));
         Environment.SetEnvironmentVariable("ZALVILIA_GATEWAY", $"http://127.0.0.1:{Port}");
         Panel(restart: false);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { Stop(); try { Directory.Delete(Root, true); } catch { } };
+        foreach (var earlier in Directory.GetDirectories(Path.GetTempPath(), "zalvilia-tests-*")) if (earlier != Root) try { Directory.Delete(earlier, true); } catch (IOException) { }
     }
 
     /// <summary>Starts (or starts again) the panel stand-in and waits for its activation code.</summary>
@@ -32,7 +32,7 @@ static class Stand
         panel = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --data \"{Data}\" --port {Port} --sample 2 --sample-mb 9 --rate {rate}") { RedirectStandardOutput = true, UseShellExecute = false })!;
         string? line;
         while ((line = panel.StandardOutput.ReadLine()) != null && !line.Contains("CG-")) { }
-        code = line![(line.IndexOf("CG-"))..].Trim();
+        code = line![line.IndexOf("CG-")..].Trim();
         return code;
     }
     public static void Stop() { try { panel?.Kill(); panel?.WaitForExit(); } catch { } }
@@ -40,9 +40,11 @@ static class Stand
     public static JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "estado.json"))).RootElement;
     public static IEnumerable<JsonElement> Reports(string id) => State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("id").GetString() == id);
 
-    /// <summary>A cinema set up and linked as a new node of the panel, receiving into its own folder.</summary>
+    /// <summary>A cinema set up afresh on this computer and linked as a new node of the panel, receiving into its own folder.</summary>
     public static NodeCredentials Linked(string name, out CinemaProfile profile, int rate = 0)
     {
+        var local = Path.GetDirectoryName(CinemaProfile.ProfilePath)!;
+        if (Directory.Exists(local)) Directory.Delete(local, true);
         profile = new CinemaProfile { CinemaName = name, DefaultFolder = Path.Combine(Root, name) };
         Directory.CreateDirectory(profile.DefaultFolder);
         profile.DestinationVolumeId = ReceptionDisk.Identity(profile.DefaultFolder); profile.Save();

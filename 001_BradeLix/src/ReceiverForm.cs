@@ -105,7 +105,7 @@ settings.Click+=async(_,_)=>{using var form=new ProfileForm(profile,false);if(fo
 start.Click+=async(_,_)=>{profile.AutomaticDownloadsPaused=false;try{profile.Save();}catch(Exception x)when(x is IOException or UnauthorizedAccessException){MessageBox.Show("No se pudo guardar la preferencia de descarga. Revisá los permisos.");return;}await Download();};
 // The timer fires every minute but does no network work unless the daily check is due and nothing
 // is searching or downloading.
-polling.Tick+=async(_,_)=>{if(cancellation==null&&!searching&&credentials!=null)await CheckScheduledDeliveries();};polling.Start();
+polling.Tick+=async(_,_)=>{if(cancellation==null&&!searching&&credentials!=null)await CheckScheduledDeliveries();};polling.Start();JoinControlAgent();
 // The FormClosing handler hides instead of closing only for a user close on a linked PC that is
 // not exiting. A close during a download is refused once, the download is cancelled, and the
 // closing flag finishes the close after it pauses.
@@ -191,7 +191,7 @@ async Task CancelCurrentDownload(){
  else{await FinishCancellation();cancelRequested=false;}
 }
 async Task FinishCancellation(){
- remoteDelivery=null;deliveryPath.Text="";package.Text="Ningún paquete seleccionado";
+ control.ClearRecovery();remoteDelivery=null;deliveryPath.Text="";package.Text="Ningún paquete seleccionado";
  status.Text="Descarga cancelada. Los archivos y el progreso se conservan en el disco.";Append(status.Text);
  // Flush returning false or throwing both mean the notice to the lab is still queued. The local
  // cancellation stands either way.

@@ -24,7 +24,7 @@ public static async Task<string> LatestVersion(){using var client=new HttpClient
 /// </summary>
 public static async Task<NodeCredentials>ActivateCode(string code,CinemaProfile profile){var c=new NodeCredentials{Origin=Gateway};var result=await Call(c,new{action="activateCode",code,nodeId=profile.NodeId,cinemaName=profile.CinemaName,email=profile.Email,phone=profile.Phone});c.Token=result.GetProperty("token").GetString()!;c.Cinema=result.GetProperty("cinema").GetString()!;Save(c);return c;}
 public static Task UpdateProfile(NodeCredentials c,CinemaProfile p)=>Call(c,new{action="profile",email=p.Email,phone=p.Phone});
-static async Task<JsonElement>Call(NodeCredentials c,object?body=null,CancellationToken ct=default)
+internal static async Task<JsonElement>Call(NodeCredentials c,object?body=null,CancellationToken ct=default)
 {
  // Only the two fixed hosts are accepted, so stored credentials pointing anywhere else never
  // receive the token.
