@@ -17,7 +17,7 @@ public class ControlTests
         typeof(System.Windows.Forms.Timer).GetMethod("OnTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(Stand.Get<System.Windows.Forms.Timer>(form, "polling"), [EventArgs.Empty]);
         bool Answered() => Stand.State.GetProperty("results").TryGetProperty(id, out var r) && r.GetProperty("status").GetString() == "completed";
         for (var clock = System.Diagnostics.Stopwatch.StartNew(); !Answered() && clock.Elapsed < TimeSpan.FromSeconds(30);) Application.DoEvents();
-        Assert.Contains("Cine ordenes · Vinculado", Stand.State.GetProperty("results").GetProperty(id).GetProperty("result").GetString());
+        Assert.Contains("· ordenes · Vinculado", Stand.State.GetProperty("results").GetProperty(id).GetProperty("result").GetString());
     }
 
     DateTimeOffset now = DateTimeOffset.Parse("2026-12-14T10:00:00Z");

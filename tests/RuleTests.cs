@@ -69,6 +69,18 @@ public class RuleTests
     }
 
     [Fact]
+    public void APanelThatStopsMidBlockIsARecoverableNetworkError()
+    {
+        var c = Stand.Linked("cortado", out var profile, rate: 1 << 20);
+        var manifest = Manifest(c, "muestra-1");
+        var download = Receiver.Download(manifest, profile.DefaultFolder, 1, new Progress<Update>(), default);
+        Thread.Sleep(1500);
+        Stand.Stop();
+        var error = Assert.ThrowsAny<Exception>(() => Stand.Wait(download));
+        Assert.True(ControlAgent.Recoverable(FailureInfo.From(error).Code), error.ToString());
+    }
+
+    [Fact]
     public void DcpChecksFollowAssetMapAndPkl()
     {
         var dcp = Path.Combine(Stand.Root, "dcp-" + Guid.NewGuid().ToString("N"));

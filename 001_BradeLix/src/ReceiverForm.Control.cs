@@ -25,6 +25,6 @@ async Task<ControlResult> RetryDelivery(RecoveryTicket t){
 }
 async Task<ControlResult> Inspect(string kind){
  if(kind=="refresh"){await SearchDeliveries(show:false);return ControlResult.Done(status.Text);}
- return ControlResult.Done($"Versión {Application.ProductVersion.Split('+')[0]} · Cine {profile.CinemaName} · {(credentials==null?"Sin vincular":"Vinculado")} · Entrega {remoteDelivery?.ToString()??"ninguna"} · {currentPercent} % · {lastMessage}\n{log.Text.Substring(Math.Max(0,log.TextLength-700))}");
+ return ControlResult.Done($"Versión {Application.ProductVersion.Split('+')[0]} · {profile.CinemaName} · {(credentials==null?"Sin vincular":"Vinculado")} · Entrega {remoteDelivery?.ToString()??"ninguna"} · {currentPercent} % · {lastMessage}\n{log.Text.Substring(Math.Max(0,log.TextLength-700))}");
 }
 }

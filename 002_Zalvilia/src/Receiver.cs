@@ -91,8 +91,9 @@ public static class Receiver{
       using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,stop.Token);response.EnsureSuccessStatusCode();
       if(response.StatusCode!=System.Net.HttpStatusCode.PartialContent&&length!=item.File.Filesize)throw new InvalidDataException("El servidor no entregó el bloque pedido.");
       using var body=await response.Content.ReadAsStreamAsync();
-      int read=0;for(int n;read<length&&(n=await body.ReadAsync(buffer,read,length-read,stop.Token))>0;read+=n){Interlocked.Add(ref session,n);Report("Descargando...");}
-      if(read<length)throw new IOException("Respuesta incompleta: la conexión terminó antes de completar el bloque.");
+      // A connection that closes early, with or without an error, leaves the block unconfirmed.
+      try{int read=0;for(int n;read<length&&(n=await body.ReadAsync(buffer,read,length-read,stop.Token))>0;read+=n){Interlocked.Add(ref session,n);Report("Descargando...");}if(read<length)throw new EndOfStreamException();}
+      catch(IOException e){throw new IOException("Respuesta incompleta: la conexión terminó antes de completar el bloque.",e);}
      }
      try{using var stream=new FileStream(Local(item.File)+".part",FileMode.Open,FileAccess.Write,FileShare.ReadWrite);stream.Position=offset;await stream.WriteAsync(buffer,0,length,stop.Token);stream.Flush(true);}
      catch(DirectoryNotFoundException e){throw new IOException("Conectá y seleccioná nuevamente la unidad de recepción.",e);}
