@@ -24,14 +24,20 @@ public class RuleTests
             Assert.Throws<InvalidDataException>(() => Receiver.ValidateDelivery(new Delivery { Id = "x", Files = files }));
     }
 
-    [Fact]
-    public void ResumeFetchesOnlyMissingBlocksAndRefusesProgressThatIsNotThis()
+    /// <summary>A download paused right after its first confirmed block.</summary>
+    static (CinemaProfile, Delivery, string) Interrupted(string name, string id)
     {
-        var c = Stand.Linked("reanudar", out var profile, rate: 4 << 20);
-        var manifest = Manifest(c, "muestra-1");
+        var manifest = Manifest(Stand.Linked(name, out var profile, rate: 4 << 20), id);
         var destination = Receiver.Destination(manifest, profile.DefaultFolder);
         using var cancel = new CancellationTokenSource();
         Assert.ThrowsAny<OperationCanceledException>(() => Stand.Wait(Receiver.Download(manifest, profile.DefaultFolder, 1, new CancelAfterFirstBlock(cancel, Path.Combine(destination, ".recepcion.zalvilia.json")), cancel.Token)));
+        return (profile, manifest, destination);
+    }
+
+    [Fact]
+    public void ResumeFetchesOnlyMissingBlocksAndRefusesProgressThatIsNotThis()
+    {
+        var (profile, manifest, destination) = Interrupted("reanudar", "muestra-1");
         var changed = JsonSerializer.Deserialize<Delivery>(JsonSerializer.Serialize(manifest))!; changed.Files[0].Filesize++;
         var conflict = Assert.ThrowsAny<Exception>(() => Stand.Wait(Receiver.Download(changed, profile.DefaultFolder, 1, new Progress<Update>(), default)));
         Assert.Equal("RESUME_CONFLICT", FailureInfo.From(conflict).Code);
@@ -43,11 +49,7 @@ public class RuleTests
     [Fact]
     public void MissingPartialFileIsAResumeConflict()
     {
-        var c = Stand.Linked("parcial", out var profile, rate: 4 << 20);
-        var manifest = Manifest(c, "muestra-2");
-        var destination = Receiver.Destination(manifest, profile.DefaultFolder);
-        using var cancel = new CancellationTokenSource();
-        Assert.ThrowsAny<OperationCanceledException>(() => Stand.Wait(Receiver.Download(manifest, profile.DefaultFolder, 1, new CancelAfterFirstBlock(cancel, Path.Combine(destination, ".recepcion.zalvilia.json")), cancel.Token)));
+        var (profile, manifest, destination) = Interrupted("parcial", "muestra-2");
         foreach (var part in Directory.GetFiles(destination, "*.part", SearchOption.AllDirectories)) File.Delete(part);
         var error = Assert.ThrowsAny<Exception>(() => Stand.Wait(Receiver.Download(manifest, profile.DefaultFolder, 1, new Progress<Update>(), default)));
         Assert.Contains("parcial ausente", error.Message);
