@@ -32,7 +32,8 @@ static class Stand
         panel = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --data \"{Data}\" --port {Port} --sample 2 --sample-mb 9 --rate {rate}") { RedirectStandardOutput = true, UseShellExecute = false })!;
         string? line;
         while ((line = panel.StandardOutput.ReadLine()) != null && !line.Contains("CG-")) { }
-        code = line![line.IndexOf("CG-")..].Trim();
+        var found = line!;
+        code = found[found.IndexOf("CG-")..].Trim();
         return code;
     }
     public static void Stop() { try { panel?.Kill(); panel?.WaitForExit(); } catch { } }
