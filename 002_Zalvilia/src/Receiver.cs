@@ -55,11 +55,12 @@ public static class Receiver{
   var checkpoint=File.Exists(checkpointPath)?JsonSerializer.Deserialize<Checkpoint>(File.ReadAllText(checkpointPath),Json)??new():new(){Signature=signature};
   if(checkpoint.Signature!=signature)throw new InvalidDataException("La entrega cambió desde que se guardó su progreso. Elegí otra carpeta de recepción.");
   string Local(DeliveryFile f)=>Path.Combine(destination,f.Filename.Replace('\\','/').Replace('/',Path.DirectorySeparatorChar));
+  string Part(DeliveryFile f)=>Local(f)+".part";
   long Length(DeliveryFile f,int block)=>Math.Min(BlockSize,f.Filesize-(long)block*BlockSize);
   HashSet<int> Done(DeliveryFile f)=>checkpoint.Blocks.TryGetValue(f.Filename,out var set)?set:[];
   var pending=new List<DeliveryFile>();long remaining=0,session=0;
   foreach(var f in d.Files){
-   var part=Local(f)+".part";
+   var part=Part(f);
    // A file whose blocks are all confirmed and that is no longer partial was verified and moved in place.
    if(Done(f).Count==Blocks(f)&&File.Exists(Local(f))&&!File.Exists(part))continue;
    if(Done(f).Count>0&&!File.Exists(part))throw new IOException("Archivo parcial ausente. Elegí otra carpeta o pedí que se habilite nuevamente la entrega.");
@@ -68,7 +69,7 @@ public static class Receiver{
   long total=d.Files.Sum(f=>f.Filesize);char separator=Path.DirectorySeparatorChar;
   var drive=DriveInfo.GetDrives().Where(x=>(full.TrimEnd(separator)+separator).StartsWith(x.Name.TrimEnd(separator)+separator,StringComparison.OrdinalIgnoreCase)).OrderBy(x=>x.Name.Length).LastOrDefault();
   if(drive!=null&&drive.AvailableFreeSpace<remaining)throw new IOException($"Espacio libre insuficiente: faltan {remaining/1e9:N2} GB y hay {drive.AvailableFreeSpace/1e9:N2} GB libres.");
-  foreach(var f in pending.Where(f=>!File.Exists(Local(f)+".part"))){Directory.CreateDirectory(Path.GetDirectoryName(Local(f))!);using var created=new FileStream(Local(f)+".part",FileMode.Create);created.SetLength(f.Filesize);}
+  foreach(var f in pending.Where(f=>!File.Exists(Part(f)))){Directory.CreateDirectory(Path.GetDirectoryName(Local(f))!);using var created=new FileStream(Part(f),FileMode.Create);created.SetLength(f.Filesize);}
   var missing=pending.SelectMany(f=>Enumerable.Range(0,Blocks(f)).Where(b=>!Done(f).Contains(b)).Select(b=>(File:f,Block:b))).ToList();
   var clock=System.Diagnostics.Stopwatch.StartNew();var gate=new object();var lastReport=TimeSpan.Zero;
   void Report(string message,bool force=false){
@@ -95,7 +96,7 @@ public static class Receiver{
       try{int read=0;for(int n;read<length&&(n=await body.ReadAsync(buffer,read,length-read,stop.Token))>0;read+=n){Interlocked.Add(ref session,n);Report("Descargando...");}if(read<length)throw new EndOfStreamException();}
       catch(IOException e){throw new IOException("Respuesta incompleta: la conexión terminó antes de completar el bloque.",e);}
      }
-     try{using var stream=new FileStream(Local(item.File)+".part",FileMode.Open,FileAccess.Write,FileShare.ReadWrite);stream.Position=offset;await stream.WriteAsync(buffer,0,length,stop.Token);stream.Flush(true);}
+     try{using var stream=new FileStream(Part(item.File),FileMode.Open,FileAccess.Write,FileShare.ReadWrite);stream.Position=offset;await stream.WriteAsync(buffer,0,length,stop.Token);stream.Flush(true);}
      catch(DirectoryNotFoundException e){throw new IOException("Conectá y seleccioná nuevamente la unidad de recepción.",e);}
      lock(gate){if(!checkpoint.Blocks.TryGetValue(item.File.Filename,out var set))checkpoint.Blocks[item.File.Filename]=set=[];set.Add(item.Block);Save(checkpointPath,checkpoint);}
     }
@@ -105,7 +106,7 @@ public static class Receiver{
   await Task.WhenAll(Enumerable.Range(0,Math.Max(1,connections)).Select(_=>Task.Run(Worker))).ConfigureAwait(false);
   var downloadSeconds=clock.Elapsed.TotalSeconds;var verify=System.Diagnostics.Stopwatch.StartNew();
   foreach(var f in d.Files){
-   var part=Local(f)+".part";if(!File.Exists(part))continue;
+   var part=Part(f);if(!File.Exists(part))continue;
    ct.ThrowIfCancellationRequested();Report("Verificando MD5 de "+f.Filename+"...",true);
    // A file that does not match its MD5 loses its blocks, so the next attempt fetches it again.
    if(!Hash(MD5.Create(),File.OpenRead(part)).Equals(f.Md5,StringComparison.OrdinalIgnoreCase)){lock(gate){checkpoint.Blocks.Remove(f.Filename);Save(checkpointPath,checkpoint);}throw new InvalidDataException("MD5 incorrecto: "+f.Filename+". Se volverá a descargar.");}
