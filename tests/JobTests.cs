@@ -61,7 +61,7 @@ public class JobTests
         using var form = new ReceiverForm(profile);
         Stand.Set(form, "remoteDelivery", Pending(c, "muestra-2"));
         Stand.Get<ComboBox>(form, "parallel").SelectedIndex = 0;
-        var download = (Task)typeof(ReceiverForm).GetMethod("Download", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(form, [])!;
+        var download = Stand.Start(form, "Download");
         var checkpoint = Path.Combine(profile.DefaultFolder, "MUESTRA 2", ".recepcion.zalvilia.json");
         while (!File.Exists(checkpoint)) Application.DoEvents();
         Stand.Click(Stand.Get<Button>(form, "pause"));

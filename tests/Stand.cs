@@ -13,7 +13,6 @@ static class Stand
     public static readonly string Data = Path.Combine(Root, "panel"), Reception = Path.Combine(Root, "recepcion");
     public static readonly int Port = 20000 + new Random().Next(20000);
     static Process? panel;
-    static string code = "";
 
     [ModuleInitializer]
     internal static void Start()
@@ -33,11 +32,9 @@ static class Stand
         string? line;
         while ((line = panel.StandardOutput.ReadLine()) != null && !line.Contains("CG-")) { }
         var found = line!;
-        code = found[found.IndexOf("CG-")..].Trim();
-        return code;
+        return found[found.IndexOf("CG-")..].Trim();
     }
     public static void Stop() { try { panel?.Kill(); panel?.WaitForExit(); } catch { } }
-    public static string Code => code;
     public static JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "estado.json"))).RootElement;
     public static IEnumerable<JsonElement> Reports(string id) => State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("id").GetString() == id);
 
@@ -62,8 +59,9 @@ static class Stand
 
     public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
     public static void Set(object target, string name, object? value) => target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(target, value);
-    /// <summary>Runs a private async method of the form.</summary>
-    public static void Run(object target, string method, params object[] arguments) => Wait((Task)target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, arguments)!);
+    /// <summary>Starts a private async method of the form.</summary>
+    public static Task Start(object target, string method) => (Task)target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, [])!;
+    public static void Run(object target, string method) => Wait(Start(target, method));
     /// <summary>Waits for a task while pumping the window's messages, which its continuations may need.</summary>
     public static T Wait<T>(Task<T> task) { Wait((Task)task); return task.Result; }
     public static void Wait(Task task)
