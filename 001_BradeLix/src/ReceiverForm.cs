@@ -148,7 +148,7 @@ async Task SearchDeliveries(bool show=true){if(searching||cancellation!=null)ret
     // automatic pass with a notice instead of a failed download.
     string? root=Path.GetPathRoot(profile.DefaultFolder);
     if(string.IsNullOrEmpty(root)||!Directory.Exists(root)){status.Text="Entrega pendiente: conectá la unidad de recepción.";NotifyPending(status.Text);return;}
-    remoteDelivery=candidate;
+    currentPercent=0;remoteDelivery=candidate;
     deliveryPath.Text="Entrega asignada a "+credentials.Cinema;
     package.Text=candidate.ToString();
     folderPath.Text=profile.DefaultFolder;
