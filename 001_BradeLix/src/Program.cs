@@ -36,7 +36,7 @@ internal static class Install
                 }
                 // Check for these files before the running copy is closed. An incomplete package
                 // then leaves the current install untouched.
-                foreach (var required in new[] { "ZALVILIA-Receptor.exe", "ZALVILIA-Receptor.dll", "ZALVILIA-Receptor.runtimeconfig.json" })
+                foreach (var required in new[] { "ZALVILIA-Receptor.exe", "ZALVILIA-Receptor.exe.config" })
                     if (!File.Exists(Path.Combine(staging, required)))
                         throw new IOException("El paquete de instalación está incompleto.");
 
