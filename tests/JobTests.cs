@@ -121,7 +121,7 @@ public class JobTests
         var pending = Stand.Wait(Remote.List(c)).Count;
         Stand.Run(form, "CheckScheduledDeliveries");
         Assert.Empty(Stand.Wait(Remote.List(c)));
-        var started = Stand.State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("node").GetString() == profile.NodeId && r.GetProperty("status").GetString() == "Descargando").Select(r => r.GetProperty("percent").GetInt32());
+        var started = Stand.ReportsFrom(profile.NodeId).Where(r => r.GetProperty("status").GetString() == "Descargando").Select(r => r.GetProperty("percent").GetInt32());
         Assert.Equal(Enumerable.Repeat(0, pending), started);
         Assert.Equal(2, Stand.Get<ComboBox>(form, "parallel").SelectedIndex);
         Assert.NotNull(CinemaProfile.Load()!.LastAutomaticCheckUtc);

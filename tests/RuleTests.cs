@@ -117,7 +117,7 @@ public class RuleTests
         Assert.False(Stand.Wait(Remote.Flush(c)));
         Stand.Panel();
         Assert.True(Stand.Wait(Remote.Flush(c)));
-        var sent = Stand.State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("node").GetString() == CinemaProfile.Load()!.NodeId).Select(r => (r.GetProperty("id").GetString(), r.GetProperty("status").GetString(), r.GetProperty("percent").GetInt32())).ToList();
+        var sent = Stand.ReportsFrom(CinemaProfile.Load()!.NodeId).Select(r => (r.GetProperty("id").GetString(), r.GetProperty("status").GetString(), r.GetProperty("percent").GetInt32())).ToList();
         Assert.Equal([(first.Id, "Cancelada", 100), (second.Id, "Recibida", 100)], sent.Where(r => r.Item1!.EndsWith(first.Id)));
         Assert.True(Remote.Suppressed(first, [new PendingReport { Id = first.Id, Generation = 1 }]));
         Assert.False(Remote.Suppressed(new RemoteDelivery { Id = first.Id, Generation = 2 }, [new PendingReport { Id = first.Id, Generation = 1 }]));

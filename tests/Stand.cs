@@ -37,6 +37,7 @@ static class Stand
     public static void Stop() { try { panel?.Kill(); panel?.WaitForExit(); } catch { } }
     public static JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "estado.json"))).RootElement;
     public static IEnumerable<JsonElement> Reports(string id) => State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("id").GetString() == id);
+    public static IEnumerable<JsonElement> ReportsFrom(string node) => State.GetProperty("reports").EnumerateArray().Where(r => r.GetProperty("node").GetString() == node);
 
     /// <summary>A cinema set up afresh on this computer and linked as a new node of the panel, receiving into its own folder.</summary>
     public static NodeCredentials Linked(string name, out CinemaProfile profile, int rate = 0)
