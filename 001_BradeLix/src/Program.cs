@@ -97,27 +97,31 @@ internal static class Install
         using var evt = new EventWaitHandle(false, EventResetMode.ManualReset, UpdateSignal.Name);
         evt.Set();
         var target = Path.GetFullPath(Path.Combine(destination, "ZALVILIA-Receptor.exe"));
-        foreach (var process in System.Diagnostics.Process.GetProcessesByName("ZALVILIA-Receptor"))
+        try
         {
-            using (process)
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName("ZALVILIA-Receptor"))
             {
-                string? fileName;
-                // MainModule can throw for processes we may not inspect; those processes are
-                // skipped.
-                try { fileName = process.MainModule?.FileName; } catch { continue; }
-                // Only receivers started from this install folder are closed. Copies elsewhere
-                // keep running.
-                if (fileName is null || !string.Equals(Path.GetFullPath(fileName), target, StringComparison.OrdinalIgnoreCase)) continue;
-                // Give the signalled receiver 15 seconds to exit by itself before asking to kill
-                // it.
-                if (process.WaitForExit(15_000)) continue;
-                if (MessageBox.Show("La versión anterior sigue abierta. Para actualizar hay que cerrarla. Se conservarán los bloques de descarga ya guardados. ¿Cerrar y continuar?", "Actualizar ZALVILIA EDELIVERY", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                    throw new IOException("Actualización cancelada; el cliente anterior sigue abierto.");
-                process.Kill();
-                if (!process.WaitForExit(10_000)) throw new IOException("El cliente anterior no terminó. Volvé a intentar.");
+                using (process)
+                {
+                    string? fileName;
+                    // MainModule can throw for processes we may not inspect; those processes are
+                    // skipped.
+                    try { fileName = process.MainModule?.FileName; } catch { continue; }
+                    // Only receivers started from this install folder are closed. Copies elsewhere
+                    // keep running.
+                    if (fileName is null || !string.Equals(Path.GetFullPath(fileName), target, StringComparison.OrdinalIgnoreCase)) continue;
+                    // Give the signalled receiver 15 seconds to exit by itself before asking to kill
+                    // it.
+                    if (process.WaitForExit(15_000)) continue;
+                    if (MessageBox.Show("La versión anterior sigue abierta. Para actualizar hay que cerrarla. Se conservarán los bloques de descarga ya guardados. ¿Cerrar y continuar?", "Actualizar ZALVILIA EDELIVERY", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                        throw new IOException("Actualización cancelada; el cliente anterior sigue abierto.");
+                    process.Kill();
+                    if (!process.WaitForExit(10_000)) throw new IOException("El cliente anterior no terminó. Volvé a intentar.");
+                }
             }
         }
         // Clear the signal so receivers started later do not exit at once.
-        evt.Reset();
+        // It is cleared also when the update is cancelled or the old receiver does not end.
+        finally { evt.Reset(); }
     }
 }

@@ -64,7 +64,9 @@ static class ReceptionDisk
     {
         // GetFullPath resolves relative input first, so the root is a drive or share root such as
         // "D:\".
+        // A share root comes without its trailing backslash, which the volume query requires.
         var root = Path.GetPathRoot(Path.GetFullPath(folder))!;
+        if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) root += Path.DirectorySeparatorChar;
         if (!Directory.Exists(root)) throw new IOException("Conectá la unidad de recepción y volvé a intentar.");
         if (!GetVolumeInformation(root,null,0,out var serial,out _,out _,null,0)) throw new IOException("Windows no permite acceder a la unidad. Revisá la conexión y los permisos.");
         // Formatted as eight uppercase hex digits; serial 305419896 becomes "12345678".
