@@ -65,11 +65,11 @@ settings.SetBounds(760,35,135,35);
 header.Controls.Add(settings);
 package.SetBounds(25,157,660,35);package.Font=new Font("Segoe UI",12,FontStyle.Bold);Controls.Add(package);
 deliveryPath.SetBounds(25,202,650,30);open.SetBounds(690,199,205,36);
-var dl=new Label{Text="Carpeta de recepción"};dl.SetBounds(25,252,500,25);
-Controls.Add(dl);
+var folderLabel=new Label{Text="Carpeta de recepción"};folderLabel.SetBounds(25,252,500,25);
+Controls.Add(folderLabel);
 folderPath.SetBounds(25,282,650,30);folderPath.Text=profile.DefaultFolder;folder.SetBounds(690,279,205,36);
 parallel.Items.AddRange(["1","2","4"]);parallel.SelectedIndex=2;parallel.SetBounds(135,335,60,30);
-var conexLabel=new Label{Text="Conexiones:"};conexLabel.SetBounds(25,340,100,28);
+var connectionsLabel=new Label{Text="Conexiones:"};connectionsLabel.SetBounds(25,340,100,28);
 start.SetBounds(215,330,230,43);start.BackColor=Color.FromArgb(0,178,207);start.ForeColor=Color.White;start.FlatStyle=FlatStyle.Flat;
 pause.SetBounds(455,330,120,43);cancelDownload.SetBounds(585,330,195,43);exitProgram.SetBounds(790,330,105,43);
 bar.SetBounds(25,390,870,25);bar.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
@@ -87,7 +87,7 @@ phone.LinkClicked+=(_,_)=>OpenContact("https://wa.me/5491155550100");
 email.LinkClicked+=(_,_)=>OpenContact("mailto:soporte@edelivery.example?subject=Soporte%20ZALVILIA%20EDELIVERY");
 support.Controls.AddRange([supportTitle,supportName,phone,email,contactHint,search]);Controls.Add(support);
 diagnostics.SetBounds(25,608,250,25);log.SetBounds(25,640,870,90);log.Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;
-Controls.AddRange([deliveryPath,open,folderPath,folder,conexLabel,parallel,start,pause,cancelDownload,exitProgram,bar,status,diagnostics,log]);
+Controls.AddRange([deliveryPath,open,folderPath,folder,connectionsLabel,parallel,start,pause,cancelDownload,exitProgram,bar,status,diagnostics,log]);
 open.Click+=async(_,_)=>await SearchDeliveries();
 // The folder and its volume id are saved together. If the save fails, both are restored in memory
 // so the profile does not point at a folder it never stored.
@@ -114,7 +114,7 @@ Shown+=async(_,_)=>{if(credentials!=null){cinema.Text=credentials.Cinema;if(Envi
 /// Relinking is refused during a download. A code is reported as used once ActivateCode returns, so
 /// the user is told to ask for a new one after any failure.
 /// </summary>
-async Task ActivateCinema(){if(cancellation!=null){MessageBox.Show("Pausá la descarga antes de cambiar la vinculación.");return;}using var picker=new ActivationForm();if(picker.ShowDialog(this)!=DialogResult.OK)return;search.Enabled=false;try{credentials=await Remote.ActivateCode(picker.Code,profile);
+async Task ActivateCinema(){if(cancellation!=null){MessageBox.Show("Pausá la descarga antes de cambiar la vinculación.");return;}using var activation=new ActivationForm();if(activation.ShowDialog(this)!=DialogResult.OK)return;search.Enabled=false;try{credentials=await Remote.ActivateCode(activation.Code,profile);
  profile.CinemaName=credentials.Cinema;profile.Save();cinema.Text=credentials.Cinema;linkStatus.Text="Recepción de DCP · Vinculado";
  // The old selection is cleared because it belonged to the previous link.
  remoteDelivery=null;MessageBox.Show("Cine vinculado. La activación ya fue utilizada.");await SearchDeliveries();}

@@ -28,7 +28,7 @@ public sealed class ProfileForm : Form
         Row("Nombre del cine *", name, 125); name.Text=Profile.CinemaName;
         Row("Mail de contacto (opcional)", email, 195); email.Text=Profile.Email;
         Row("Celular de contacto (opcional)", phone, 265); phone.Text=Profile.Phone;
-        var f=new Label{Text="Carpeta predeterminada de recepción *"}; f.SetBounds(25,335,440,24); Controls.Add(f);
+        var folderLabel=new Label{Text="Carpeta predeterminada de recepción *"}; folderLabel.SetBounds(25,335,440,24); Controls.Add(folderLabel);
         destination.SetBounds(25,363,425,30); destination.Text=Profile.DefaultFolder; Controls.Add(destination);
         var choose=new Button{Text="Elegir..."}; choose.SetBounds(460,361,115,34); Controls.Add(choose);
         choose.Click += (_,_) => { using var d=new FolderBrowserDialog{Description="Carpeta de recepción, no de ingesta automática",UseDescriptionForTitle=true}; if(d.ShowDialog()==DialogResult.OK) destination.Text=d.SelectedPath; };
