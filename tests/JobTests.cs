@@ -3,7 +3,7 @@ using BradeLix;
 using Microsoft.Win32;
 using Zalvilia;
 
-/// <summary>One test a job of the receiver, through its own windows and classes, against the panel stand-in.</summary>
+/// <summary>What the receiver does, one test each, through its own windows and classes, against the panel stand-in.</summary>
 public class JobTests
 {
     static RemoteDelivery Pending(NodeCredentials c, string id) => Stand.Wait(Remote.List(c)).First(d => d.Id == id);

@@ -4,7 +4,7 @@ using System.Text.Json;
 using BradeLix;
 using Zalvilia;
 
-/// <summary>The rules the jobs rest on: manifests, resuming, integrity, reports, the daily check and failure codes.</summary>
+/// <summary>The rules beneath what the receiver does: manifests, resuming, integrity, reports, the daily check and failure codes.</summary>
 public class RuleTests
 {
     sealed class CancelAfterFirstBlock(CancellationTokenSource cancel, string checkpoint) : IProgress<Update> { public void Report(Update value) { if (File.Exists(checkpoint)) cancel.Cancel(); } }
