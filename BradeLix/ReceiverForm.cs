@@ -74,7 +74,6 @@ start.SetBounds(215,330,230,43);start.BackColor=Color.FromArgb(0,178,207);start.
 pause.SetBounds(455,330,120,43);cancelDownload.SetBounds(585,330,195,43);exitProgram.SetBounds(790,330,105,43);
 bar.SetBounds(25,390,870,25);bar.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
 status.SetBounds(25,427,870,48);status.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
-diagnostics.SetBounds(25,490,250,25);
 diagnostics.CheckedChanged+=(_,_)=>log.Visible=diagnostics.Checked;
 var support=new Panel{BackColor=Color.White,BorderStyle=BorderStyle.FixedSingle};support.SetBounds(25,485,870,108);support.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
 var supportTitle=new Label{Text="Soporte ZALVILIA",AutoSize=true,Font=new Font("Segoe UI",11,FontStyle.Bold)};supportTitle.SetBounds(15,10,250,25);
